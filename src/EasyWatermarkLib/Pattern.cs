@@ -595,7 +595,8 @@ namespace EasyWatermarkLib
             if (Completed != null) Completed(this, null);
             System.Drawing.Imaging.PropertyItem propItem = Properties.Resources.PropertyItem.GetPropertyItem(305);
             propItem.Value = Encoding.ASCII.GetBytes("EasyWatermark\n");
-            image.SetPropertyItem(propItem);
+            try { image.SetPropertyItem(propItem); }
+            catch (NotSupportedException) { } // libgdiplus (Mono) takes no property items on an in-memory bitmap
             return image;
         }
         private bool _Stopping;
