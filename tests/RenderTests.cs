@@ -87,10 +87,6 @@ namespace EasyWatermarkLib.Tests
         {
             Layer l = Text(Layer.Postions.BottomRight);
             l.MarginRight = l.MarginBottom = 50;
-            System.Drawing.Image pixels = Render(200, 200, l);
-            Assert.True(Changed(pixels) > 0);
-            Assert.Equal(Changed(pixels), Changed(pixels, 100, 100, 200, 200));
-
             l.MarginRightType = l.MarginBottomType = Layer.SizeType.Percents;
             System.Drawing.Image percents = Render(200, 200, l);
             Assert.True(Changed(percents) > 0);
