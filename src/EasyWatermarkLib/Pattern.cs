@@ -191,7 +191,8 @@ namespace EasyWatermarkLib
         /// <returns></returns>
         public System.Drawing.Image GetImage(System.IO.Stream stream)
         {
-            return GetImage(System.Drawing.Image.FromStream(stream));
+            using (System.Drawing.Image img = System.Drawing.Image.FromStream(stream))
+                return GetImage(img);
         }
         /// <summary>
         /// Gets the image with this pattern
@@ -202,7 +203,8 @@ namespace EasyWatermarkLib
         /// <returns></returns>
         public System.Drawing.Image GetImage(System.IO.Stream stream, int width, int height)
         {
-            return GetImage(System.Drawing.Image.FromStream(stream), width, height);
+            using (System.Drawing.Image img = System.Drawing.Image.FromStream(stream))
+                return GetImage(img, width, height);
         }
         /// <summary>
         /// Gets the image with this pattern
@@ -211,7 +213,8 @@ namespace EasyWatermarkLib
         /// <returns></returns>
         public System.Drawing.Image GetImage(string path)
         {
-            return GetImage(System.Drawing.Image.FromFile(path));
+            using (System.Drawing.Image img = System.Drawing.Image.FromFile(path))
+                return GetImage(img);
         }
         /// <summary>
         /// Gets the image with this pattern
@@ -222,7 +225,8 @@ namespace EasyWatermarkLib
         /// <returns></returns>
         public System.Drawing.Image GetImage(string path, int width, int height)
         {
-            return GetImage(System.Drawing.Image.FromFile(path), width, height);
+            using (System.Drawing.Image img = System.Drawing.Image.FromFile(path))
+                return GetImage(img, width, height);
         }
         /// <summary>
         /// Gets the image with this pattern
