@@ -105,17 +105,17 @@ namespace EasyWatermarkLib
             MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(source));
             try
             {
-                object ns;
+                object loaded;
                 XmlReaderSettings settings = new XmlReaderSettings();
                 settings.DtdProcessing = DtdProcessing.Ignore;
                 settings.XmlResolver = null;
                 using (XmlReader r = XmlReader.Create(ms, settings))
-                    ns = s.Deserialize(r);
-                foreach (PropertyInfo p in ns.GetType().GetProperties())
+                    loaded = s.Deserialize(r);
+                foreach (PropertyInfo p in loaded.GetType().GetProperties())
                 {
                     PropertyInfo thisProp = GetType().GetProperty(p.Name);
                     if (thisProp != null && thisProp.CanWrite && AllowXmlSerialization(thisProp))
-                        thisProp.SetValue(this, p.GetValue(ns, null), null);
+                        thisProp.SetValue(this, p.GetValue(loaded, null), null);
                 }
             }
             finally
@@ -428,28 +428,28 @@ namespace EasyWatermarkLib
                         bw = ((width + height) * l.BorderWidth) / 100;
                     System.Drawing.Brush b = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(255 * l.Opacity / 100, System.Drawing.Color.FromArgb(l.BorderColor)));
                     System.Collections.ArrayList borders = new System.Collections.ArrayList();
-                    int blxp = l.PositionLeft(width);
-                    int btxp = l.PositionTop(height);
-                    int bwh = height - btxp - l.GetMarginBottom(height);
-                    int bdh = btxp;
+                    int borderLeft = l.PositionLeft(width);
+                    int borderTop = l.PositionTop(height);
+                    int sideHeight = height - borderTop - l.GetMarginBottom(height);
+                    int sideTop = borderTop;
                     if ((l.Border & (int)Layer.Postions.Top) == (int)Layer.Postions.Top)
                     {
-                        borders.Add(new System.Drawing.Rectangle(blxp, btxp, width - blxp - l.GetMarginRight(width), bw));
-                        bwh -= bw;
-                        bdh += bw;
+                        borders.Add(new System.Drawing.Rectangle(borderLeft, borderTop, width - borderLeft - l.GetMarginRight(width), bw));
+                        sideHeight -= bw;
+                        sideTop += bw;
                     }
                     if ((l.Border & (int)Layer.Postions.Bottom) == (int)Layer.Postions.Bottom)
                     {
-                        borders.Add(new System.Drawing.Rectangle(blxp, height - l.GetMarginBottom(height) - bw, width - blxp - l.GetMarginRight(width), bw));
-                        bwh -= bw;
+                        borders.Add(new System.Drawing.Rectangle(borderLeft, height - l.GetMarginBottom(height) - bw, width - borderLeft - l.GetMarginRight(width), bw));
+                        sideHeight -= bw;
                     }
                     if ((l.Border & (int)Layer.Postions.Left) == (int)Layer.Postions.Left)
                     {
-                        borders.Add(new System.Drawing.Rectangle(blxp, bdh, bw, bwh));
+                        borders.Add(new System.Drawing.Rectangle(borderLeft, sideTop, bw, sideHeight));
                     }
                     if ((l.Border & (int)Layer.Postions.Right) == (int)Layer.Postions.Right)
                     {
-                        borders.Add(new System.Drawing.Rectangle(width - l.GetMarginRight(width) - bw, bdh, bw, bwh));
+                        borders.Add(new System.Drawing.Rectangle(width - l.GetMarginRight(width) - bw, sideTop, bw, sideHeight));
                     }
                     if (borders.Count > 0)
                         g.FillRectangles(b, borders.ToArray(typeof(System.Drawing.Rectangle)) as System.Drawing.Rectangle[]);
@@ -522,22 +522,22 @@ namespace EasyWatermarkLib
                             }
                             if (l.Angle != 0)
                             {
-                                double ub1 = (l.Angle / 180D) * Math.PI;
+                                double r = (l.Angle / 180D) * Math.PI;
                                 float dl = 0.0f;
                                 float dt = 0.0f;
                                 if (p.X == 0 & p.Y == 0)
                                 {
-                                    dl = ((float)iImg.Width + (float)(Convert.ToDouble(iImg.Height) * Math.Sin(ub1)) - (float)(Convert.ToDouble(iImg.Width) * Math.Cos(ub1))) / 2.0f;
-                                    dt = ((float)iImg.Height - (float)(Convert.ToDouble(iImg.Height) * Math.Cos(ub1)) - (float)(Convert.ToDouble(iImg.Width) * Math.Sin(ub1))) / 2.0f;
+                                    dl = ((float)iImg.Width + (float)(Convert.ToDouble(iImg.Height) * Math.Sin(r)) - (float)(Convert.ToDouble(iImg.Width) * Math.Cos(r))) / 2.0f;
+                                    dt = ((float)iImg.Height - (float)(Convert.ToDouble(iImg.Height) * Math.Cos(r)) - (float)(Convert.ToDouble(iImg.Width) * Math.Sin(r))) / 2.0f;
                                 }
                                 else
                                 {
                                     float ow2 = p.X * 2f;
                                     float oh2 = p.Y * 2f;
-                                    dl = ((float)iImg.Width + ow2 + (float)(Convert.ToDouble(iImg.Height + oh2) * Math.Sin(ub1)) -
-                                        (float)(Convert.ToDouble(iImg.Width + ow2) * Math.Cos(ub1))) / 2.0f;
-                                    dt = ((float)iImg.Height + oh2 - (float)(Convert.ToDouble(iImg.Height + oh2) * Math.Cos(ub1)) -
-                                        (float)(Convert.ToDouble(iImg.Width + ow2) * Math.Sin(ub1))) / 2.0f;
+                                    dl = ((float)iImg.Width + ow2 + (float)(Convert.ToDouble(iImg.Height + oh2) * Math.Sin(r)) -
+                                        (float)(Convert.ToDouble(iImg.Width + ow2) * Math.Cos(r))) / 2.0f;
+                                    dt = ((float)iImg.Height + oh2 - (float)(Convert.ToDouble(iImg.Height + oh2) * Math.Cos(r)) -
+                                        (float)(Convert.ToDouble(iImg.Width + ow2) * Math.Sin(r))) / 2.0f;
                                 }
                                 g.TranslateTransform(dl, dt);
                                 g.RotateTransform((float)l.Angle);
