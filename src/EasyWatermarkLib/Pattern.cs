@@ -276,7 +276,7 @@ namespace EasyWatermarkLib
                 {
                     if (l.TextSize <= 0)
                         l.TextSize = 11;
-                    float emSize = (g.DpiY * (float)l.TextSize) / 72f;
+                    float emSize = (g.DpiY * l.TextSize) / 72f;
                     System.Drawing.Font f = null;
                     try
                     {
@@ -352,20 +352,20 @@ namespace EasyWatermarkLib
                             float dt = 0;
                             if (p.X == 0 && p.Y == 0)
                             {
-                                dl = (sw + (float)(Convert.ToDouble(sh) * Math.Sin(r)) - (float)(Convert.ToDouble(sw) * Math.Cos(r))) / 2;
-                                dt = (sh - (float)(Convert.ToDouble(sh) * Math.Cos(r)) - (float)(Convert.ToDouble(sw) * Math.Sin(r))) / 2;
+                                dl = (sw + (float)(sh * Math.Sin(r)) - (float)(sw * Math.Cos(r))) / 2;
+                                dt = (sh - (float)(sh * Math.Cos(r)) - (float)(sw * Math.Sin(r))) / 2;
                             }
                             else
                             {
                                 float ow2 = p.X * 2;
                                 float oh2 = p.Y * 2;
-                                dl = (sw + ow2 + (float)(Convert.ToDouble(sh + oh2) * Math.Sin(r)) -
-                                    (float)(Convert.ToDouble(sw + ow2) * Math.Cos(r))) / 2;
-                                dt = (sh + oh2 - (float)(Convert.ToDouble(sh + oh2) * Math.Cos(r)) -
-                                    (float)(Convert.ToDouble(sw + ow2) * Math.Sin(r))) / 2;
+                                dl = (sw + ow2 + (float)((sh + oh2) * Math.Sin(r)) -
+                                    (float)((sw + ow2) * Math.Cos(r))) / 2;
+                                dt = (sh + oh2 - (float)((sh + oh2) * Math.Cos(r)) -
+                                    (float)((sw + ow2) * Math.Sin(r))) / 2;
                             }
                             g.TranslateTransform(dl, dt);
-                            g.RotateTransform((float)l.Angle);
+                            g.RotateTransform(l.Angle);
                         }
                         path.AddString(l.Text, f.FontFamily, (int)f.Style, emSize, p, System.Drawing.StringFormat.GenericDefault);
                         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
@@ -373,7 +373,7 @@ namespace EasyWatermarkLib
                         if (l.TextStroke)
                         {
                             g.DrawPath(new System.Drawing.Pen(new System.Drawing.SolidBrush(
-                                System.Drawing.Color.FromArgb(255 * l.Opacity / 100, System.Drawing.Color.FromArgb(l.TextStrokeColor)))) { Width = (float)l.TextStrokeWidth }, path);
+                                System.Drawing.Color.FromArgb(255 * l.Opacity / 100, System.Drawing.Color.FromArgb(l.TextStrokeColor)))) { Width = l.TextStrokeWidth }, path);
                         }
                         if (l.Angle != 0)
                             g.Restore(gs);
@@ -410,13 +410,13 @@ namespace EasyWatermarkLib
                                 }
                             }
                         }
-                        g.RotateTransform((float)l.Angle);
+                        g.RotateTransform(l.Angle);
                         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                         g.FillPath(b, path);
                         if (l.TextStroke)
                         {
                             g.DrawPath(new System.Drawing.Pen(new System.Drawing.SolidBrush(
-                                System.Drawing.Color.FromArgb(255 * l.Opacity / 100, System.Drawing.Color.FromArgb(l.TextStrokeColor)))) { Width = (float)l.TextStrokeWidth }, path);
+                                System.Drawing.Color.FromArgb(255 * l.Opacity / 100, System.Drawing.Color.FromArgb(l.TextStrokeColor)))) { Width = l.TextStrokeWidth }, path);
                         }
                         g.Restore(gs);
                     }
@@ -527,20 +527,20 @@ namespace EasyWatermarkLib
                                 float dt = 0.0f;
                                 if (p.X == 0 & p.Y == 0)
                                 {
-                                    dl = ((float)iImg.Width + (float)(Convert.ToDouble(iImg.Height) * Math.Sin(r)) - (float)(Convert.ToDouble(iImg.Width) * Math.Cos(r))) / 2.0f;
-                                    dt = ((float)iImg.Height - (float)(Convert.ToDouble(iImg.Height) * Math.Cos(r)) - (float)(Convert.ToDouble(iImg.Width) * Math.Sin(r))) / 2.0f;
+                                    dl = (iImg.Width + (float)(iImg.Height * Math.Sin(r)) - (float)(iImg.Width * Math.Cos(r))) / 2.0f;
+                                    dt = (iImg.Height - (float)(iImg.Height * Math.Cos(r)) - (float)(iImg.Width * Math.Sin(r))) / 2.0f;
                                 }
                                 else
                                 {
                                     float ow2 = p.X * 2f;
                                     float oh2 = p.Y * 2f;
-                                    dl = ((float)iImg.Width + ow2 + (float)(Convert.ToDouble(iImg.Height + oh2) * Math.Sin(r)) -
-                                        (float)(Convert.ToDouble(iImg.Width + ow2) * Math.Cos(r))) / 2.0f;
-                                    dt = ((float)iImg.Height + oh2 - (float)(Convert.ToDouble(iImg.Height + oh2) * Math.Cos(r)) -
-                                        (float)(Convert.ToDouble(iImg.Width + ow2) * Math.Sin(r))) / 2.0f;
+                                    dl = (iImg.Width + ow2 + (float)((iImg.Height + oh2) * Math.Sin(r)) -
+                                        (float)((iImg.Width + ow2) * Math.Cos(r))) / 2.0f;
+                                    dt = (iImg.Height + oh2 - (float)((iImg.Height + oh2) * Math.Cos(r)) -
+                                        (float)((iImg.Width + ow2) * Math.Sin(r))) / 2.0f;
                                 }
                                 g.TranslateTransform(dl, dt);
-                                g.RotateTransform((float)l.Angle);
+                                g.RotateTransform(l.Angle);
                             }
                             if (imageattr == null)
                                 g.DrawImage(iImg, p);
@@ -552,7 +552,7 @@ namespace EasyWatermarkLib
                         }
                         else
                         {
-                            g.RotateTransform((float)l.Angle);
+                            g.RotateTransform(l.Angle);
                             int j = 1;
                             for (int x = -(image.Width * 2); x <= image.Width * 2; x++)
                             {
